@@ -1,0 +1,20 @@
+using System.Threading;
+
+namespace PDF2PDFACSFM
+{
+    /// <summary>
+    /// The job id counter, shared by all worker threads.
+    /// </summary>
+    internal static class ProcessId
+    {
+        // The next id to hand out; CollectFiles saves it as LastJobID.
+        internal static int _Id = 1;
+
+        // Setting starts the counter; each read hands out the next id.
+        public static int Id
+        {
+            get { return Interlocked.Increment(ref _Id) - 1; }
+            set { _Id = value; }
+        }
+    }
+}
