@@ -584,6 +584,7 @@ namespace PDF2PDFACSFM
                                 else if (status == 0)
                                 {
                                     Error = Resources.strConnectionFailed;
+                                    AddRecordToLog(1, "ERROR", "", InFile, JobName, Profile, Resources.strConnectionFailed, "", "");
                                     Status = JobStatus.stopped;
                                     return;
                                 }
@@ -760,6 +761,7 @@ namespace PDF2PDFACSFM
                         else if (status == 0)
                         {
                             Error = Resources.strConnectionFailed;
+                            AddRecordToLog(1, "ERROR", "", InFile, JobName, Profile, Resources.strConnectionFailed, "", "");
                             Status = JobStatus.stopped;
                             return;
                         }
@@ -847,7 +849,7 @@ namespace PDF2PDFACSFM
                         AddRecordToLog(2, "EVENT", Resources.FileIsOverwritten, InFile, JobName, Profile, "Ok", "", ErrorsFolder);
                     }
                     // удаляем рабочую папку
-                    Directory.Delete(Path.GetDirectoryName(outPath), true);
+                    Directory.Delete(Path.Combine(Path.GetTempPath(), @"GalviVel", Resources.AppName, Guid), true);
                     Status = JobStatus.stopped;
                     return;
                 }
@@ -856,7 +858,7 @@ namespace PDF2PDFACSFM
                     // это значит, что связи с сервером нет
                     AddRecordToLog(1, "ERROR", "", InFile, JobName, Profile, Resources.strConnectionFailed, "", "");
                     // удаляем рабочую папку
-                    Directory.Delete(Path.GetDirectoryName(outPath), true);
+                    Directory.Delete(Path.Combine(Path.GetTempPath(), @"GalviVel", Resources.AppName, Guid), true);
                     Status = JobStatus.stopped;
                     Thread.Sleep(500);
                     return;
