@@ -42,6 +42,23 @@ namespace PDF2PDFACSFM.Tests
     {
     }
 
+    [Collection("service")]
+    public abstract class ServiceTestBase
+    {
+        private readonly ConversionServerFixture _server;
+
+        protected ServiceTestBase(ConversionServerFixture server)
+        {
+            _server = server;
+        }
+
+        // A run against the stand-in, or against a port where no server listens.
+        protected ServiceRun NewRun(bool serverReachable = true)
+        {
+            return new ServiceRun(serverReachable ? _server.Url : "http://127.0.0.1:" + ServiceRun.FreePort() + "/WSTService2");
+        }
+    }
+
     /// <summary>
     /// The built service in a folder of its own, started by mono-service as the README starts it,
     /// with the shipped settings and hot-folder table as the test edits them. HOME is the folder,
@@ -69,6 +86,15 @@ namespace PDF2PDFACSFM.Tests
         public DataRow Row { get { return HotFolders.Rows[0]; } }
         public string InFolder { get { return PathOf("HotFolder/In"); } }
         public string PathOf(string relative) { return Path.Combine(Folder, relative); }
+
+        // The files below a folder of the run, by their paths in it.
+        public string[] FilesIn(string relative)
+        {
+            string folder = PathOf(relative);
+            return Directory.Exists(folder)
+                ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(f => f.Substring(folder.Length + 1)).OrderBy(f => f).ToArray()
+                : new string[0];
+        }
 
         public string[] Log
         {

@@ -4,36 +4,17 @@ using Xunit;
 
 namespace PDF2PDFACSFM.Tests
 {
-    [Collection("service")]
-    public class ServiceTests
+    // Jobs 1 and 2: the service's start and stop, and the conversion of a dropped PDF.
+    public class ServiceTests : ServiceTestBase
     {
-        private readonly ConversionServerFixture _server;
-
-        public ServiceTests(ConversionServerFixture server)
+        public ServiceTests(ConversionServerFixture server) : base(server)
         {
-            _server = server;
-        }
-
-        [Fact]
-        public void ReadOnlyPdfGoesToTheErrorsFolderAndIsLogged()
-        {
-            using (var run = new ServiceRun("http://127.0.0.1:" + ServiceRun.FreePort() + "/WSTService2"))
-            {
-                string pdf = Path.Combine(run.InFolder, "locked.pdf");
-                ServiceRun.MakePdf(pdf, 1);
-                File.SetAttributes(pdf, FileAttributes.ReadOnly);
-                run.Start();
-
-                Assert.True(ServiceRun.WaitFor(() => File.Exists(run.PathOf("HotFolder/Errors/locked.pdf"))));
-                Assert.False(File.Exists(pdf));
-                Assert.True(ServiceRun.WaitFor(() => run.Log.Any(line => line.Contains("ERROR") && line.Contains("The file is read-only"))));
-            }
         }
 
         [Fact]
         public void DroppedPdfsComeOutAsPdfA()
         {
-            using (var run = new ServiceRun(_server.Url))
+            using (var run = NewRun())
             {
                 run.Start();
                 foreach (string name in new[] { "first", "second" })
@@ -50,6 +31,40 @@ namespace PDF2PDFACSFM.Tests
                     foreach (string step in new[] { "Copied", "Uploaded", "Downloaded", "Deleted" })
                         Assert.Contains(run.Log, line => line.Contains(name + ".pdf") && line.Contains(step));
                 }
+            }
+        }
+
+        [Fact]
+        public void WaitingFileIsQueuedAndJobIdsCarryOnAfterARestart()
+        {
+            using (var run = NewRun())
+            {
+                ServiceRun.MakePdf(Path.Combine(run.InFolder, "waiting.pdf"), 1);
+                run.Start();
+                Assert.True(ServiceRun.WaitFor(() => run.Log.Any(line => line.Contains("Deleted"))));
+                run.Stop();
+
+                run.Start();
+                ServiceRun.MakePdf(Path.Combine(run.InFolder, "dropped.pdf"), 1);
+                Assert.True(ServiceRun.WaitFor(() => run.Log.Count(line => line.Contains("Deleted")) == 2));
+                Assert.Contains(run.Log, line => line.Contains("; ID 1;") && line.Contains("waiting.pdf"));
+                Assert.Contains(run.Log, line => line.Contains("; ID 2;") && line.Contains("dropped.pdf"));
+            }
+        }
+
+        [Fact]
+        public void StopLogsTheEventsOfAJobWaitingForItsRetry()
+        {
+            using (var run = NewRun())
+            {
+                File.WriteAllText(run.PathOf("HotFolder/blocker"), "");
+                run.Row["PathToArchiveFolder"] = "HotFolder/blocker/Archive";
+                run.Row["WaitingTime"] = "60";
+                ServiceRun.MakePdf(Path.Combine(run.InFolder, "a.pdf"), 1);
+                run.Start();
+                run.Stop();
+
+                Assert.Contains(run.Log, line => line.Contains("a.pdf") && line.Contains("Copied"));
             }
         }
     }
