@@ -13,15 +13,20 @@ namespace PDF2PDFACSFM.Tests
         {
         }
 
+        private static void StartWithReadOnlyPdf(ServiceRun run)
+        {
+            string pdf = Path.Combine(run.InFolder, "locked.pdf");
+            ServiceRun.MakePdf(pdf, 1);
+            File.SetAttributes(pdf, FileAttributes.ReadOnly);
+            run.Start();
+        }
+
         [Fact]
         public void ReadOnlyPdfGoesToTheErrorsFolderAndIsLogged()
         {
             using (var run = NewRun(false))
             {
-                string pdf = Path.Combine(run.InFolder, "locked.pdf");
-                ServiceRun.MakePdf(pdf, 1);
-                File.SetAttributes(pdf, FileAttributes.ReadOnly);
-                run.Start();
+                StartWithReadOnlyPdf(run);
 
                 Assert.True(ServiceRun.WaitFor(() => run.Log.Any(line => line.Contains("ERROR") && line.Contains("The file is read-only"))));
                 Assert.Equal(new[] { "locked.pdf" }, run.FilesIn("HotFolder/Errors"));
@@ -35,10 +40,7 @@ namespace PDF2PDFACSFM.Tests
             using (var run = NewRun(false))
             {
                 Directory.Delete(run.PathOf("HotFolder/Errors"));
-                string pdf = Path.Combine(run.InFolder, "locked.pdf");
-                ServiceRun.MakePdf(pdf, 1);
-                File.SetAttributes(pdf, FileAttributes.ReadOnly);
-                run.Start();
+                StartWithReadOnlyPdf(run);
 
                 Assert.True(ServiceRun.WaitFor(() => run.Log.Any(line => line.Contains("The folder does not exist:HotFolder/Errors"))));
                 Assert.Equal(new[] { "locked.pdf" }, run.FilesIn("HotFolder/In"));
