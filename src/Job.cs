@@ -173,6 +173,11 @@ namespace PDF2PDFACSFM
         public string PathTriggerFile { get; set; }
         internal string JobGuId { get; set; }
         private string Guid { get; set; }
+        // The job's own folder under the temp directory, where it works on its files.
+        private string WorkFolder
+        {
+            get { return Path.Combine(Path.GetTempPath(), @"GalviVel", Resources.AppName, Guid); }
+        }
         internal string Profile { get; set; }
         #endregion
 
@@ -289,7 +294,7 @@ namespace PDF2PDFACSFM
             // file name is kept.
             string currentFileName = string.IsNullOrWhiteSpace(Template) ? CurrentFileName : NewName(CurrentFileName, Template);
             // workFolder is folder in temp directory where the conversion will be made step by step
-            string workFolder = Path.Combine( Path.GetTempPath(), @"GalviVel", Resources.AppName, Guid);
+            string workFolder = WorkFolder;
             string newfilePath = Path.Combine(workFolder, currentFileName);
 
             // STEP
@@ -849,7 +854,7 @@ namespace PDF2PDFACSFM
                         AddRecordToLog(2, "EVENT", Resources.FileIsOverwritten, InFile, JobName, Profile, "Ok", "", ErrorsFolder);
                     }
                     // удаляем рабочую папку
-                    Directory.Delete(Path.Combine(Path.GetTempPath(), @"GalviVel", Resources.AppName, Guid), true);
+                    Directory.Delete(WorkFolder, true);
                     Status = JobStatus.stopped;
                     return;
                 }
@@ -858,7 +863,7 @@ namespace PDF2PDFACSFM
                     // это значит, что связи с сервером нет
                     AddRecordToLog(1, "ERROR", "", InFile, JobName, Profile, Resources.strConnectionFailed, "", "");
                     // удаляем рабочую папку
-                    Directory.Delete(Path.Combine(Path.GetTempPath(), @"GalviVel", Resources.AppName, Guid), true);
+                    Directory.Delete(WorkFolder, true);
                     Status = JobStatus.stopped;
                     Thread.Sleep(500);
                     return;
