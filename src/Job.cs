@@ -454,8 +454,9 @@ namespace PDF2PDFACSFM
             }
 
             // STEP
-            // check on multiple PDFs
-            if (JobsDispatcher.IsMultiplePdf(InFile))
+            // check on multiple PDFs; their packages are uploaded from the archived step only, so a
+            // failed archiving or final clean-up is tried again without uploading them anew
+            if (Status == JobStatus.archived && JobsDispatcher.IsMultiplePdf(InFile))
             {
                 // in folder
                 var inFolder = Path.Combine(Path.GetTempPath(), @"GalviVel", Resources.AppName, Guid, "in");
@@ -527,8 +528,15 @@ namespace PDF2PDFACSFM
                                 {
                                     DownloadFile(Path.Combine(OutFolder, Path.GetFileNameWithoutExtension(filePath) + ".pdf"), false);                        
                                 }
-                                // Set unconditionally after each package, so a failed upload or
-                                // download of one zip is not reflected in the final Status.
+                                // A package that did not come out ends the loop: the job stays
+                                // stopped, or goes back to the upload of its packages to be tried
+                                // again. It is finished only when the last package came out.
+                                if (Status != JobStatus.downloaded)
+                                {
+                                    if (Status != JobStatus.stopped)
+                                        Status = JobStatus.archived;
+                                    break;
+                                }
                                 Status = JobStatus.finished;
                             }
                         }
@@ -570,8 +578,8 @@ namespace PDF2PDFACSFM
                                 UploadJobAsync(str);
                                 // The upload call runs synchronously and sets JobGuId only when
                                 // the service returns a guid and a positive page count. After the
-                                // fixed pause, GetStatus queries that guid, which may still be
-                                // null or left over from an earlier upload.
+                                // fixed pause, GetStatus queries that guid, which is null when the
+                                // upload failed.
                                 Thread.Sleep(3000);
                                 int status = GetStatus();
                                 // Statuses 1 to 6 are taken as proof that the service knows the
@@ -689,7 +697,14 @@ namespace PDF2PDFACSFM
                             // copy has already been deleted. After a successful delete, this
                             // always picks MovedToErrorFolder.
                             AddRecordToLog(1, "CONVERSION ERROR", Resources.ErrorConverting, InFile, JobName, Profile, Resources.ErrorConverting, !File.Exists(path) ? Resources.MovedToErrorFolder : Resources.eventDeleted, ErrorsFolder);
-                            File.Move(InFile, Path.Combine(ErrorsFolder, Path.GetFileName(InFile)));
+                            try
+                            {
+                                File.Move(InFile, Path.Combine(ErrorsFolder, Path.GetFileName(InFile)));
+                            }
+                            catch (Exception e)
+                            {
+                                AddRecordToLog(1, "ERROR", "", InFile, JobName, Profile, e.Message, "", "");
+                            }
                             if (needFileIsOverwrittentype)
                             {
                                 AddRecordToLog(2, "EVENT", Resources.FileIsOverwritten, InFile, JobName, Profile, "Ok", "", ErrorsFolder);
@@ -848,7 +863,14 @@ namespace PDF2PDFACSFM
                         File.Delete(path);
                     }
                     AddRecordToLog(1, "CONVERSION ERROR", Resources.ErrorConverting, InFile, JobName, Profile, Resources.ErrorConverting, !File.Exists(path) ? Resources.MovedToErrorFolder : Resources.eventDeleted, ErrorsFolder);
-                    File.Move(InFile, Path.Combine(ErrorsFolder, Path.GetFileName(InFile)));
+                    try
+                    {
+                        File.Move(InFile, Path.Combine(ErrorsFolder, Path.GetFileName(InFile)));
+                    }
+                    catch (Exception e)
+                    {
+                        AddRecordToLog(1, "ERROR", "", InFile, JobName, Profile, e.Message, "", "");
+                    }
                     if (needFileIsOverwrittentype)
                     {
                         AddRecordToLog(2, "EVENT", Resources.FileIsOverwritten, InFile, JobName, Profile, "Ok", "", ErrorsFolder);
@@ -921,9 +943,10 @@ namespace PDF2PDFACSFM
                     // The whole file is read into memory and sent in one call. Exceptions are
                     // swallowed by the empty catch below, so a failed upload shows up only as
                     // JobGuId not being set.
+                    JobGuId = null;
                     JobResult result = Client.UploadJobEx8(objData.Ext.ToUpper(), objData.SettingsName, objData.GfiName, objData.MaxPages, objData.AdditionalOutput, objData.Label, objData.Priority, File.ReadAllBytes(filePath));
-                    // JobGuId is left untouched on a rejected upload. The following status checks
-                    // then refer to whatever guid was stored before.
+                    // JobGuId stays null on a rejected upload, so the following status checks
+                    // never refer to an earlier package's guid.
                     if (!string.IsNullOrEmpty(result.JobGuid) && result.PageCount > 0)
                     {
                         JobGuId = result.JobGuid;

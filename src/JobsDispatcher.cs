@@ -130,7 +130,8 @@ namespace PDF2PDFACSFM
         // Take all errors and return this in the form of array of strings. 
         public string[] GetErrors()
         {
-            return _errors.ToArray();
+            lock (_errors)
+                return _errors.ToArray();
         }
 
         // Get "shouldStop" fields
@@ -406,7 +407,7 @@ namespace PDF2PDFACSFM
             {
                 jobThreads[i] = new Thread(ProcessJobs);
                 jobThreads[i].CurrentCulture = Thread.CurrentThread.CurrentCulture;
-                jobThreads[i].CurrentUICulture = Thread.CurrentThread.CurrentCulture;
+                jobThreads[i].CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
                 jobThreads[i].Start();
             }
             while (true)
@@ -495,8 +496,13 @@ namespace PDF2PDFACSFM
                         // Add file to list of jobs.
                         if (folders.Rows[i]["UseTrigger"].ToString().ToLower() == "true")
                         {
-                            // if user configure to use employer file
-                            string[] files = Directory.GetFiles(pathToInputFolder, "*.rd", parseSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+                            // if user configure to use employer file; a missing input folder has none
+                            string[] files = new string[0];
+                            try
+                            {
+                                files = Directory.GetFiles(pathToInputFolder, "*.rd", parseSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+                            }
+                            catch { }
                             foreach (string file in files)
                             {
                                 RegisterEmployerFile(file);
@@ -504,10 +510,9 @@ namespace PDF2PDFACSFM
                                     AddFilesToList(jobName, ref listJob, Path.GetDirectoryName(file), keepSubfolderStructure, pathToOutputFolder, flt, parseSubfolders,
                                         useArchiveFolder, pathToArchiveFolder, keepSubfolderStructureForArchive, useTemplateForTheFileName,
                                         template, pathToErrorsFolder, maxAttemps, waitingTime, profile, file);
-                                // listJob is shared by every trigger in this row, so once any
-                                // trigger has found files, later triggers with no files of their
-                                // own are not deleted here.
-                                if (!listJob.Any())
+                                // listJob is shared by every trigger in this row, so only the jobs
+                                // of this trigger tell whether it has found files.
+                                if (!listJob.Any(job => job.PathTriggerFile == file))
                                     DeleteEmployerFile(file);
                             }
                         }
@@ -550,10 +555,10 @@ namespace PDF2PDFACSFM
                     }
                     try
                     {
-                        // Builds a new dictionary instead of adding to the old one. A key found in
-                        // both would make ToDictionary throw; that is caught and newJobs is then
-                        // dropped.
-                        _jobs = _jobs.Concat(newJobs).ToDictionary(x => x.Key, x => x.Value);
+                        // Adds to the dictionary in place: it is the object that every thread
+                        // locks, so it is never replaced. newJobs holds no key that _jobs has.
+                        foreach (var newJob in newJobs)
+                            _jobs.Add(newJob.Key, newJob.Value);
                     }
                     catch { }
                 }
@@ -613,7 +618,10 @@ namespace PDF2PDFACSFM
             else
             {
                 // if user configure to use employer file
-                if (Path.GetExtension(file).ToLower() == ".rd" && !_employerFiles.ContainsKey(file))
+                bool isRegistered;
+                lock (_employerFiles)
+                    isRegistered = _employerFiles.ContainsKey(file);
+                if (Path.GetExtension(file).ToLower() == ".rd" && !isRegistered)
                 {
                     RegisterEmployerFile(file);
                     string[] files = null;
@@ -624,7 +632,7 @@ namespace PDF2PDFACSFM
                         files = Directory.GetFiles(Path.GetDirectoryName(file), "*.pdf", parseSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
                     }
                     catch{ }
-                    if (files != null)
+                    if (files != null && files.Length > 0)
                     {
                         foreach (string file2 in files)
                         {

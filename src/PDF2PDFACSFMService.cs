@@ -44,6 +44,9 @@ namespace PDF2PDFACSFM
             _dispatcher.CreateJobs(folders);
             foreach (DataRow row in folders.Rows)
             {
+                // A missing input folder can't be watched; the other rows still are.
+                if (!Directory.Exists(row["PathToInputFolder"].ToString()))
+                    continue;
                 // With a trigger only the *.rd files start jobs; else every file that the filter names.
                 string filter = row["UseTrigger"].ToString().ToLower() == "true" ? "*.rd" : row["Filter"] + ".*";
                 var watcher = new FileSystemWatcher(row["PathToInputFolder"].ToString(), filter);

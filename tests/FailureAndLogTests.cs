@@ -35,15 +35,17 @@ namespace PDF2PDFACSFM.Tests
         }
 
         [Fact]
-        public void ReadOnlyPdfWithoutErrorsFolderStaysAndIsLogged()
+        public void WithoutErrorsFolderReadOnlyAndUnconvertiblePdfsStayAndAreLogged()
         {
-            using (var run = NewRun(false))
+            using (var run = NewRun())
             {
                 Directory.Delete(run.PathOf("HotFolder/Errors"));
+                File.WriteAllText(Path.Combine(run.InFolder, "bad.pdf"), "no PDF");
                 StartWithReadOnlyPdf(run);
 
                 Assert.True(ServiceRun.WaitFor(() => run.Log.Any(line => line.Contains("The folder does not exist:HotFolder/Errors"))));
-                Assert.Equal(new[] { "locked.pdf" }, run.FilesIn("HotFolder/In"));
+                Assert.True(ServiceRun.WaitFor(() => run.Log.Any(line => line.Contains("; ERROR;") && line.Contains("bad.pdf"))));
+                Assert.Equal(new[] { "bad.pdf", "locked.pdf" }, run.FilesIn("HotFolder/In"));
             }
         }
 
@@ -67,10 +69,11 @@ namespace PDF2PDFACSFM.Tests
             using (var run = NewRun(false))
             {
                 ServiceRun.MakePdf(Path.Combine(run.InFolder, "a.pdf"), 1);
+                ServiceRun.MakeZip(Path.Combine(run.InFolder, "two.zip"), "r1.pdf", "r2.pdf");
                 run.Start();
 
-                Assert.True(ServiceRun.WaitFor(() => run.Log.Any(line => line.Contains("ERROR") && line.Contains("No connection to the conversion server"))));
-                Assert.Equal(new[] { "a.pdf" }, run.FilesIn("HotFolder/In"));
+                Assert.True(ServiceRun.WaitFor(() => run.Log.Count(line => line.Contains("ERROR") && line.Contains("No connection to the conversion server")) >= 2));
+                Assert.Equal(new[] { "a.pdf", "two.zip" }, run.FilesIn("HotFolder/In"));
             }
         }
 

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using System.Xml;
+using Ionic.Zip;
 using Xunit;
 
 namespace PDF2PDFACSFM.Tests
@@ -152,6 +153,25 @@ namespace PDF2PDFACSFM.Tests
                                                               "\" -c \"/Helvetica findfont 24 scalefont setfont " + pageText + "\"") { UseShellExecute = false });
             gs.WaitForExit();
             Assert.Equal(0, gs.ExitCode);
+        }
+
+        // A ZIP of one-page PDFs; broken.pdf and entries of other types hold no PDF.
+        public static void MakeZip(string path, params string[] entries)
+        {
+            string pdf = path + ".tmp";
+            MakePdf(pdf, 1);
+            using (var zip = new ZipFile())
+            {
+                foreach (string entry in entries)
+                {
+                    if (entry == "broken.pdf" || !entry.EndsWith(".pdf"))
+                        zip.AddEntry(entry, "no PDF");
+                    else
+                        zip.AddEntry(entry, File.ReadAllBytes(pdf));
+                }
+                zip.Save(path);
+            }
+            File.Delete(pdf);
         }
 
         public static bool WaitFor(Func<bool> condition, int seconds = 60)

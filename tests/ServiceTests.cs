@@ -1,3 +1,4 @@
+using System.Data;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -39,6 +40,12 @@ namespace PDF2PDFACSFM.Tests
         {
             using (var run = NewRun())
             {
+                // A first row whose input folder is missing leaves the other rows working.
+                DataRow missing = run.HotFolders.NewRow();
+                missing.ItemArray = run.Row.ItemArray;
+                missing["UseTrigger"] = "true";
+                missing["PathToInputFolder"] = "HotFolder/Missing";
+                run.HotFolders.Rows.InsertAt(missing, 0);
                 ServiceRun.MakePdf(Path.Combine(run.InFolder, "waiting.pdf"), 1);
                 run.Start();
                 Assert.True(ServiceRun.WaitFor(() => run.Log.Any(line => line.Contains("Deleted"))));

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Ionic.Zip;
 using Xunit;
 
 namespace PDF2PDFACSFM.Tests
@@ -32,25 +31,11 @@ namespace PDF2PDFACSFM.Tests
                 Assert.True(File.Exists(trigger));
                 Assert.True(ServiceRun.WaitFor(() => !File.Exists(trigger)));
                 Assert.Equal(new[] { "a.pdf", "b.pdf" }, run.FilesIn("HotFolder/Out"));
-            }
-        }
 
-        private static void MakeZip(string path, params string[] entries)
-        {
-            string pdf = path + ".tmp";
-            ServiceRun.MakePdf(pdf, 1);
-            using (var zip = new ZipFile())
-            {
-                foreach (string entry in entries)
-                {
-                    if (entry == "broken.pdf" || !entry.EndsWith(".pdf"))
-                        zip.AddEntry(entry, "no PDF");
-                    else
-                        zip.AddEntry(entry, File.ReadAllBytes(pdf));
-                }
-                zip.Save(path);
+                // A trigger with no PDF beside it is deleted at once.
+                File.WriteAllText(trigger, "");
+                Assert.True(ServiceRun.WaitFor(() => !File.Exists(trigger), 10));
             }
-            File.Delete(pdf);
         }
 
         [Fact]
@@ -58,8 +43,8 @@ namespace PDF2PDFACSFM.Tests
         {
             using (var run = NewRun())
             {
-                MakeZip(Path.Combine(run.InFolder, "three.zip"), "r1.pdf", "r2.pdf", "r3.pdf", "$r1$/note.txt");
-                MakeZip(Path.Combine(run.InFolder, "one.zip"), "inside.pdf");
+                ServiceRun.MakeZip(Path.Combine(run.InFolder, "three.zip"), "r1.pdf", "r2.pdf", "r3.pdf", "$r1$/note.txt");
+                ServiceRun.MakeZip(Path.Combine(run.InFolder, "one.zip"), "inside.pdf");
                 run.Start();
 
                 Assert.True(ServiceRun.WaitFor(() => run.Log.Count(line => line.Contains("Deleted")) == 2));
@@ -77,12 +62,14 @@ namespace PDF2PDFACSFM.Tests
             {
                 Directory.CreateDirectory(run.PathOf("HotFolder/Out"));
                 File.WriteAllText(run.PathOf("HotFolder/Out/earlier.pdf"), "");
-                MakeZip(Path.Combine(run.InFolder, "mixed.zip"), "good.pdf", "broken.pdf");
+                // The packages go in the order that the work folder lists them; here r1's comes first.
+                ServiceRun.MakeZip(Path.Combine(run.InFolder, "mixed.zip"), "r1.pdf", "broken.pdf");
                 run.Start();
 
                 // The job's events are logged together when it ends.
                 Assert.True(ServiceRun.WaitFor(() => run.Log.Any(line => line.Contains("CONVERSION ERROR"))));
                 Assert.Contains("earlier.pdf", run.FilesIn("HotFolder/Out"));
+                Assert.DoesNotContain("broken.pdf", run.FilesIn("HotFolder/Out"));
                 Assert.Equal(new[] { "mixed.zip" }, run.FilesIn("HotFolder/Errors"));
             }
         }
