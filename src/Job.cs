@@ -59,7 +59,7 @@ namespace PDF2PDFACSFM
         /// </summary>
         private string NewName(string fullName = "", string template = "", bool checkFileName = true, bool checkPath = false)
         {
-            var lst = new List<string>
+            var placeholders = new List<string>
             {
                 "%DATE%",
                 "%TIME%",
@@ -69,34 +69,34 @@ namespace PDF2PDFACSFM
                 "%JOB_NAME%",
                 "%PROFILE%"
             };
-            string prod = template;
-            foreach (string s in lst)
+            string result = template;
+            foreach (string s in placeholders)
             {
                 switch (s)
                 {
                     case "%DATE%":
-                        prod = prod.Replace(s, DateTime.Now.ToString("yyyy.MM.dd"));
+                        result = result.Replace(s, DateTime.Now.ToString("yyyy.MM.dd"));
                         break;
                     case "%TIME%":
-                        prod = prod.Replace(s, DateTime.Now.ToString("HH.mm.ss.fff"));
+                        result = result.Replace(s, DateTime.Now.ToString("HH.mm.ss.fff"));
                         break;
                     case "%COUNTER%":
-                        prod = prod.Replace(s, Counter.ToString());
+                        result = result.Replace(s, Counter.ToString());
                         break;
                     case "%ORIGNAME%":
-                        prod = prod.Replace(s, Path.GetFileNameWithoutExtension(fullName));
+                        result = result.Replace(s, Path.GetFileNameWithoutExtension(fullName));
                         break;
                     case "%ORIGEXT%":
                         // All dots are removed, not just the leading one. For example, ".tar.gz"
                         // becomes "targz", although GetExtension yields only the last segment
                         // here.
-                        prod = prod.Replace(s, Path.GetExtension(fullName).Replace(".", ""));
+                        result = result.Replace(s, Path.GetExtension(fullName).Replace(".", ""));
                         break;
                     case "%JOB_NAME%":
-                        prod = prod.Replace(s, JobName);
+                        result = result.Replace(s, JobName);
                         break;
                     case "%PROFILE%":
-                        prod = prod.Replace(s, Profile);
+                        result = result.Replace(s, Profile);
                         break;
                 }
             }
@@ -107,17 +107,17 @@ namespace PDF2PDFACSFM
                 // some regularities for file names
                 foreach (char c in Path.GetInvalidFileNameChars())
                 {
-                    prod = prod.Replace(c.ToString(), "_");
+                    result = result.Replace(c.ToString(), "_");
                 } 
             }
             if (checkPath)
             {
                 foreach (char c in Path.GetInvalidPathChars())
                 {
-                    prod = prod.Replace(c.ToString(), "_");
+                    result = result.Replace(c.ToString(), "_");
                 }
             }
-            return prod;
+            return result;
         }
         #endregion
 
@@ -171,7 +171,7 @@ namespace PDF2PDFACSFM
         internal int ProcessingTimeout { get; set; }
         internal JobStatus Status { get; set; }
         public string PathTriggerFile { get; set; }
-        internal string JobGuId { get; set; }
+        internal string JobGuid { get; set; }
         private string Guid { get; set; }
         // The job's own folder under the temp directory, where it works on its files.
         private string WorkFolder
@@ -334,11 +334,11 @@ namespace PDF2PDFACSFM
                         {
                             try
                             {
-                                bool needFileIsOverwrittentype = false;
+                                bool fileIsOverwritten = false;
                                 string errorsFolderPath = Path.Combine(ErrorsFolder, Path.GetFileName(InFile));
                                 if (File.Exists(errorsFolderPath))
                                 {
-                                    needFileIsOverwrittentype = true;
+                                    fileIsOverwritten = true;
                                     // The read-only attribute on an existing target is cleared
                                     // first, because File.Copy with overwrite fails on read-only
                                     // destinations.
@@ -346,7 +346,7 @@ namespace PDF2PDFACSFM
                                 }
                                 else if (Directory.Exists(errorsFolderPath))
                                 {
-                                    needFileIsOverwrittentype = true;
+                                    fileIsOverwritten = true;
                                     // A folder with the same name as the target is only emptied,
                                     // not removed, so the following copy into that path still
                                     // fails and lands in the catch.
@@ -359,10 +359,10 @@ namespace PDF2PDFACSFM
                                 File.Delete(InFile);
                                 Status = JobStatus.stopped;
                                 AddRecordToLog(1, "ERROR", "", InFile, JobName, Profile, Resources.ReadOnly, Resources.MovedToErrorFolder, ErrorsFolder);
-                                if (needFileIsOverwrittentype)
+                                if (fileIsOverwritten)
                                 {
                                     AddRecordToLog(2, "EVENT", Resources.FileIsOverwritten, InFile, JobName, Profile, "Ok", "", ErrorsFolder);
-                                    needFileIsOverwrittentype = false;
+                                    fileIsOverwritten = false;
                                 }
                             }
                             catch (Exception e)
@@ -422,12 +422,12 @@ namespace PDF2PDFACSFM
                         string archiveFolderPath = Path.Combine(ArchiveFolder, CurrentFileName);
                         try
                         {
-                            string aType = Resources.eventCopied;
+                            string eventText = Resources.eventCopied;
                             // The overwrite is recorded as its own event type, and the read-only
                             // flag on the old copy is cleared so that the overwrite can succeed.
                             if (File.Exists(archiveFolderPath))
                             {
-                                aType = Resources.FileIsOverwritten;
+                                eventText = Resources.FileIsOverwritten;
                                 File.SetAttributes(archiveFolderPath, FileAttributes.Normal);
                             }
                             if (!Directory.Exists(ArchiveFolder))
@@ -435,7 +435,7 @@ namespace PDF2PDFACSFM
                                 Directory.CreateDirectory(ArchiveFolder);
                             }
                             File.Copy(newfilePath, archiveFolderPath, true);
-                            AddRecordToLog(2, "EVENT", aType, InFile, JobName, Profile, "Ok", "", ArchiveFolder);
+                            AddRecordToLog(2, "EVENT", eventText, InFile, JobName, Profile, "Ok", "", ArchiveFolder);
                             Status = JobStatus.archived;
                             CountAttempts = 0;
                         }
@@ -574,9 +574,9 @@ namespace PDF2PDFACSFM
                                 int maxPages = -1;
                                 string label = Path.GetFileName(newfilePath);
                                 string extension = Path.GetExtension(newfilePath).ToLower().TrimStart(new[] { '.' });
-                                var str = new UploadJobData { Ext = extension, SettingsName = Profile, MaxPages = maxPages, Label = label, FilePath = newfilePath, Priority = 5, GfiName = "" };
-                                UploadJobAsync(str);
-                                // The upload call runs synchronously and sets JobGuId only when
+                                var uploadData = new UploadJobData { Ext = extension, SettingsName = Profile, MaxPages = maxPages, Label = label, FilePath = newfilePath, Priority = 5, GfiName = "" };
+                                UploadJobAsync(uploadData);
+                                // The upload call runs synchronously and sets JobGuid only when
                                 // the service returns a guid and a positive page count. After the
                                 // fixed pause, GetStatus queries that guid, which is null when the
                                 // upload failed.
@@ -635,7 +635,7 @@ namespace PDF2PDFACSFM
                     if (status == 4)
                     {
                         // Success
-                        var jobGuid = JobGuId;
+                        var jobGuid = JobGuid;
                         const bool nativePdf = false;
                         // The second argument is passed as 0, and nativePdf is false.
                         byte[] response = Client.DownloadResult(jobGuid, 0, nativePdf);
@@ -656,19 +656,19 @@ namespace PDF2PDFACSFM
                             // The output name takes the template-derived work file name with its
                             // extension replaced by ".pdf".
                             var filePath = Path.Combine(OutFolder, Path.GetFileNameWithoutExtension(newfilePath) + ".pdf");
-                            bool needFileIsOverwrittentype = false;
+                            bool fileIsOverwritten = false;
                             if (File.Exists(filePath))
                             {
-                                needFileIsOverwrittentype = true;
+                                fileIsOverwritten = true;
                             }
                             File.WriteAllBytes(filePath, response);
                             Status = JobStatus.downloaded;
                             _error = string.Empty;
                             AddRecordToLog(2, "EVENT", Resources.eventDownload, InFile, JobName, Profile, "Ok", "", Path.GetDirectoryName(filePath));
-                            if (needFileIsOverwrittentype)
+                            if (fileIsOverwritten)
                             {
                                 AddRecordToLog(2, "EVENT", Resources.FileIsOverwritten, InFile, JobName, Profile, "Ok", "", Path.GetDirectoryName(filePath));
-                                needFileIsOverwrittentype = false;
+                                fileIsOverwritten = false;
                             }
                         }
                         catch (Exception e)
@@ -683,10 +683,10 @@ namespace PDF2PDFACSFM
                         {
                             Status = JobStatus.stopped;
                             string path = Path.Combine(ErrorsFolder, Path.GetFileName(InFile));
-                            bool needFileIsOverwrittentype = false;
+                            bool fileIsOverwritten = false;
                             if (File.Exists(path))
                             {
-                                needFileIsOverwrittentype = true;
+                                fileIsOverwritten = true;
                                 File.SetAttributes(path, FileAttributes.Normal);
                                 // Any earlier file of the same name in the errors folder is
                                 // deleted first, because File.Move fails if the destination
@@ -705,7 +705,7 @@ namespace PDF2PDFACSFM
                             {
                                 AddRecordToLog(1, "ERROR", "", InFile, JobName, Profile, e.Message, "", "");
                             }
-                            if (needFileIsOverwrittentype)
+                            if (fileIsOverwritten)
                             {
                                 AddRecordToLog(2, "EVENT", Resources.FileIsOverwritten, InFile, JobName, Profile, "Ok", "", ErrorsFolder);
                             }
@@ -768,8 +768,8 @@ namespace PDF2PDFACSFM
                         int maxPages = -1;
                         string label = Path.GetFileName(inPath);
                         string extension = Path.GetExtension(inPath).ToLower().TrimStart(new[] { '.' });
-                        var str = new UploadJobData { Ext = extension, SettingsName = Profile, MaxPages = maxPages, Label = label, FilePath = inPath, Priority = 5, GfiName = "" };
-                        UploadJobAsync(str);
+                        var uploadData = new UploadJobData { Ext = extension, SettingsName = Profile, MaxPages = maxPages, Label = label, FilePath = inPath, Priority = 5, GfiName = "" };
+                        UploadJobAsync(uploadData);
                         Thread.Sleep(3000);
                         int status = GetStatus();
                         if (status > 0 && status <= 6)
@@ -814,7 +814,7 @@ namespace PDF2PDFACSFM
             if (status == 4)
             {
                 // Success
-                var jobGuid = JobGuId;
+                var jobGuid = JobGuid;
                 const bool nativePdf = false;
                 byte[] response = Client.DownloadResult(jobGuid, 0, nativePdf);
                 if (response == null || response.Length == 0)
@@ -834,12 +834,12 @@ namespace PDF2PDFACSFM
                     // Only the name part of outPath is used. The file always goes directly into
                     // OutFolder.
                     var filePath = Path.Combine(OutFolder, Path.GetFileNameWithoutExtension(outPath) + ".pdf");
-                    bool needFileIsOverwrittentype = (File.Exists(filePath));
+                    bool fileIsOverwritten = (File.Exists(filePath));
                     File.WriteAllBytes(filePath, response);
                     Status = JobStatus.downloaded;
                     _error = string.Empty;
                     AddRecordToLog(2, "EVENT", Resources.eventDownload + ": " + InFile + @"\" + Path.GetFileName(filePath), InFile, JobName, Profile, "Ok", "", Path.GetDirectoryName(filePath));
-                    if (needFileIsOverwrittentype)
+                    if (fileIsOverwritten)
                     {
                         AddRecordToLog(2, "EVENT", Resources.FileIsOverwritten, InFile, JobName, Profile, "Ok", "", Path.GetDirectoryName(filePath));
                     }
@@ -855,10 +855,10 @@ namespace PDF2PDFACSFM
                 if (status >= 6)
                 {
                     string path = Path.Combine(ErrorsFolder, Path.GetFileName(InFile));
-                    bool needFileIsOverwrittentype = false;
+                    bool fileIsOverwritten = false;
                     if (File.Exists(path))
                     {
-                        needFileIsOverwrittentype = true;
+                        fileIsOverwritten = true;
                         File.SetAttributes(path, FileAttributes.Normal);
                         File.Delete(path);
                     }
@@ -871,7 +871,7 @@ namespace PDF2PDFACSFM
                     {
                         AddRecordToLog(1, "ERROR", "", InFile, JobName, Profile, e.Message, "", "");
                     }
-                    if (needFileIsOverwrittentype)
+                    if (fileIsOverwritten)
                     {
                         AddRecordToLog(2, "EVENT", Resources.FileIsOverwritten, InFile, JobName, Profile, "Ok", "", ErrorsFolder);
                     }
@@ -899,7 +899,7 @@ namespace PDF2PDFACSFM
             {
                 // Any failure of the remote call, including a null Client, is reported as status
                 // 0. Callers read 0 as "no connection to the server".
-                return Client.GetStatus(JobGuId);
+                return Client.GetStatus(JobGuid);
             }
             catch
             {
@@ -942,14 +942,14 @@ namespace PDF2PDFACSFM
                     
                     // The whole file is read into memory and sent in one call. Exceptions are
                     // swallowed by the empty catch below, so a failed upload shows up only as
-                    // JobGuId not being set.
-                    JobGuId = null;
+                    // JobGuid not being set.
+                    JobGuid = null;
                     JobResult result = Client.UploadJobEx8(objData.Ext.ToUpper(), objData.SettingsName, objData.GfiName, objData.MaxPages, objData.AdditionalOutput, objData.Label, objData.Priority, File.ReadAllBytes(filePath));
-                    // JobGuId stays null on a rejected upload, so the following status checks
+                    // JobGuid stays null on a rejected upload, so the following status checks
                     // never refer to an earlier package's guid.
                     if (!string.IsNullOrEmpty(result.JobGuid) && result.PageCount > 0)
                     {
-                        JobGuId = result.JobGuid;
+                        JobGuid = result.JobGuid;
                     }
                 }
             }
