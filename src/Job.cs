@@ -256,10 +256,6 @@ namespace PDF2PDFACSFM
             _error = "";
         }
 
-        static Job()
-        {
-        }
-
         /// <summary>
         /// Reports a file as locked if it cannot be opened for writing for any reason.
         /// Missing-permission and read-only errors are included, and a missing file is created by
@@ -459,9 +455,9 @@ namespace PDF2PDFACSFM
             if (Status == JobStatus.archived && JobsDispatcher.IsMultiplePdf(InFile))
             {
                 // in folder
-                var inFolder = Path.Combine(Path.GetTempPath(), @"GalviVel", Resources.AppName, Guid, "in");
+                var inFolder = Path.Combine(WorkFolder, "in");
                 // out folder
-                var outFolder = Path.Combine(Path.GetTempPath(), @"GalviVel", Resources.AppName, Guid, "out");
+                var outFolder = Path.Combine(WorkFolder, "out");
                 if (Common.TryCreateDirectory(inFolder) && Common.TryCreateDirectory(outFolder))
                 {
                     using (var zip = ZipFile.Read(InFile))
@@ -635,10 +631,9 @@ namespace PDF2PDFACSFM
                     if (status == 4)
                     {
                         // Success
-                        var jobGuid = JobGuid;
                         const bool nativePdf = false;
                         // The second argument is passed as 0, and nativePdf is false.
-                        byte[] response = Client.DownloadResult(jobGuid, 0, nativePdf);
+                        byte[] response = Client.DownloadResult(JobGuid, 0, nativePdf);
                         if (response == null || response.Length == 0)
                         {
                             Error = Resources.DownloadFailed;
@@ -648,10 +643,9 @@ namespace PDF2PDFACSFM
                         // Закачка в выходную папку
                         try
                         {
-                            var folderPath = OutFolder;
-                            if (!Directory.Exists(folderPath))
+                            if (!Directory.Exists(OutFolder))
                             {
-                                Directory.CreateDirectory(folderPath);
+                                Directory.CreateDirectory(OutFolder);
                             }
                             // The output name takes the template-derived work file name with its
                             // extension replaced by ".pdf".
@@ -814,9 +808,8 @@ namespace PDF2PDFACSFM
             if (status == 4)
             {
                 // Success
-                var jobGuid = JobGuid;
                 const bool nativePdf = false;
-                byte[] response = Client.DownloadResult(jobGuid, 0, nativePdf);
+                byte[] response = Client.DownloadResult(JobGuid, 0, nativePdf);
                 if (response == null || response.Length == 0)
                 {
                     Error = Resources.DownloadFailed;
@@ -826,10 +819,9 @@ namespace PDF2PDFACSFM
                 // Закачка в выходную папку
                 try
                 {
-                    var folderPath = OutFolder;
-                    if (!Directory.Exists(folderPath))
+                    if (!Directory.Exists(OutFolder))
                     {
-                        Directory.CreateDirectory(folderPath);
+                        Directory.CreateDirectory(OutFolder);
                     }
                     // Only the name part of outPath is used. The file always goes directly into
                     // OutFolder.
