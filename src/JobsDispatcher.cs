@@ -141,7 +141,7 @@ namespace PDF2PDFACSFM
         }
 
 
-        // Check if this zip file contains more then one PDF
+        // Check if this zip file contains more than one PDF
         public static bool IsMultiplePdf(string pathZip)
         {
             int countPdf = 0;
@@ -429,7 +429,7 @@ namespace PDF2PDFACSFM
             {
                 // Saved only after all workers have stopped, so the next Start carries on from the
                 // last id that was handed out.
-                key.SetValue("LastJobID", ProcessId._Id);
+                key.SetValue("LastJobID", ProcessId.NextId);
             }
         }
 
@@ -459,13 +459,13 @@ namespace PDF2PDFACSFM
                         bool useTemplateForTheFileName = Convert.ToBoolean(folders.Rows[i]["UseTemplateForTheFileName"].ToString());
                         string templateForTheFileName = folders.Rows[i]["TemplateForTheFileName"].ToString();
                         string pathToErrorsFolder = folders.Rows[i]["PathToErrorsFolder"].ToString();
-                        int maxAttemps = Convert.ToInt32(folders.Rows[i]["MaxAttempts"].ToString());
+                        int maxAttempts = Convert.ToInt32(folders.Rows[i]["MaxAttempts"].ToString());
                         int waitingTime = Convert.ToInt32(folders.Rows[i]["WaitingTime"].ToString());
                         string profile = folders.Rows[i]["Profile"].ToString();
 
 
                         int counter = Convert.ToInt32(folders.Rows[i]["Counter"].ToString());
-                        bool seletCreatedFrom = (folders.Rows[i]["SelectCreatedFrom"].ToString().ToUpper() == "TRUE");
+                        bool selectCreatedFrom = (folders.Rows[i]["SelectCreatedFrom"].ToString().ToUpper() == "TRUE");
                         DateTime createdFrom = Convert.ToDateTime(folders.Rows[i]["CreatedFrom"].ToString());
                         bool selectCreatedTo = (folders.Rows[i]["SelectCreatedTo"].ToString().ToUpper() == "TRUE");
                         DateTime createdTo = Convert.ToDateTime(folders.Rows[i]["CreatedTo"].ToString());
@@ -474,7 +474,7 @@ namespace PDF2PDFACSFM
                         bool selectModifiedTo = (folders.Rows[i]["SelectModifiedTo"].ToString().ToUpper() == "TRUE");
                         DateTime modifiedTo = Convert.ToDateTime(folders.Rows[i]["ModifiedTo"].ToString());
 
-                        // Create conter for new jobs
+                        // Create counter for new jobs
                         try
                         {
                             // Add throws if the job name already has a counter; that is ignored,
@@ -487,7 +487,7 @@ namespace PDF2PDFACSFM
                         // Get filters
                         string[] arrayFilters = filter.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-                        // Create stucture of file name
+                        // Create structure of file name
                         string template = null;
                         if (useTemplateForTheFileName)
                             template = templateForTheFileName;
@@ -509,7 +509,7 @@ namespace PDF2PDFACSFM
                                 foreach (string flt in arrayFilters)
                                     AddFilesToList(jobName, ref listJob, Path.GetDirectoryName(file), keepSubfolderStructure, pathToOutputFolder, flt, parseSubfolders,
                                         useArchiveFolder, pathToArchiveFolder, keepSubfolderStructureForArchive, useTemplateForTheFileName,
-                                        template, pathToErrorsFolder, maxAttemps, waitingTime, profile, file);
+                                        template, pathToErrorsFolder, maxAttempts, waitingTime, profile, file);
                                 // listJob is shared by every trigger in this row, so only the jobs
                                 // of this trigger tell whether it has found files.
                                 if (!listJob.Any(job => job.PathTriggerFile == file))
@@ -521,11 +521,11 @@ namespace PDF2PDFACSFM
                             foreach (string flt in arrayFilters)
                                 AddFilesToList(jobName, ref listJob, pathToInputFolder, keepSubfolderStructure, pathToOutputFolder, flt, parseSubfolders,
                                     useArchiveFolder, pathToArchiveFolder, keepSubfolderStructureForArchive, useTemplateForTheFileName,
-                                    template, pathToErrorsFolder, maxAttemps, waitingTime, profile, "");
+                                    template, pathToErrorsFolder, maxAttempts, waitingTime, profile, "");
                         }
 
                         // Filtering by dates
-                        FilterFiles(ref listJob, seletCreatedFrom, createdFrom, selectCreatedTo, createdTo, selectModifiedFrom, modifiedFrom, selectModifiedTo, modifiedTo);
+                        FilterFiles(ref listJob, selectCreatedFrom, createdFrom, selectCreatedTo, createdTo, selectModifiedFrom, modifiedFrom, selectModifiedTo, modifiedTo);
 
                         // Sort
                         SortList(ref listJob, kindOfSort, ascending);
@@ -583,14 +583,14 @@ namespace PDF2PDFACSFM
             bool useTemplateForTheFileName = Convert.ToBoolean(dr["UseTemplateForTheFileName"].ToString());
             string templateForTheFileName = dr["TemplateForTheFileName"].ToString();
             string pathToErrorsFolder = dr["PathToErrorsFolder"].ToString();
-            int maxAttemps = Convert.ToInt32(dr["MaxAttempts"].ToString());
+            int maxAttempts = Convert.ToInt32(dr["MaxAttempts"].ToString());
             int waitingTime = Convert.ToInt32(dr["WaitingTime"].ToString());
             string profile = dr["Profile"].ToString();
 
 
             int counter = Convert.ToInt32(dr["Counter"].ToString());            
 
-            // Create conter for new jobs
+            // Create counter for new jobs
             try
             {
                 lock (Counters)
@@ -598,7 +598,7 @@ namespace PDF2PDFACSFM
             }
             catch { }
 
-            // Create stucture of file name
+            // Create structure of file name
             string template = null;
             if (useTemplateForTheFileName)
                 template = templateForTheFileName;
@@ -608,7 +608,7 @@ namespace PDF2PDFACSFM
             if (Path.GetExtension(file).ToLower() == ".pdf" || Path.GetExtension(file).ToLower() == ".zip")
             {
                 var job = new Job(jobName, pathToInputFolder, keepSubfolderStructure, file, pathToOutputFolder, useTemplateForTheFileName ? template : "", useArchiveFolder, pathToArchiveFolder,
-                        keepSubfolderStructureForArchive, pathToErrorsFolder, maxAttemps, waitingTime, profile, ProcessingTimeout, "");
+                        keepSubfolderStructureForArchive, pathToErrorsFolder, maxAttempts, waitingTime, profile, ProcessingTimeout, "");
                 try
                 {
                     listJob.Add(job);
@@ -639,7 +639,7 @@ namespace PDF2PDFACSFM
                             if (!string.IsNullOrWhiteSpace(file2) && Path.GetExtension(file2).ToLower() == ".pdf")
                             {
                                 var job = new Job(jobName, pathToInputFolder, keepSubfolderStructure, file2, pathToOutputFolder, useTemplateForTheFileName ? template : "", useArchiveFolder, pathToArchiveFolder,
-                                    keepSubfolderStructureForArchive, pathToErrorsFolder, maxAttemps, waitingTime, profile, ProcessingTimeout, file);
+                                    keepSubfolderStructureForArchive, pathToErrorsFolder, maxAttempts, waitingTime, profile, ProcessingTimeout, file);
                                 try
                                 {
                                     listJob.Add(job);
@@ -650,7 +650,7 @@ namespace PDF2PDFACSFM
                     }
                     else
                     {
-                        // if there is not any file in this ajob, we can remove this trigger from _employerFiles.
+                        // if there is not any file in this job, we can remove this trigger from _employerFiles.
                         DeleteEmployerFile(file);
                     }
                 }
@@ -674,7 +674,7 @@ namespace PDF2PDFACSFM
             }
         }
 
-        private void AddFilesToList(string jobName, ref List<Job> List, string inFolder, bool keepSubfolderStructure, string outFolder, string filter, bool processSubfolders,
+        private void AddFilesToList(string jobName, ref List<Job> listJob, string inFolder, bool keepSubfolderStructure, string outFolder, string filter, bool processSubfolders,
             bool useArchiveFolder, string pathArchiveFolder, bool keepSubfolderStructureForArchive, bool useTemplateForTheFileName,
             string template, string errFolder, int maxAttempts, int waitingTime, string profile, string triggerFile)
         {
@@ -692,7 +692,7 @@ namespace PDF2PDFACSFM
                         keepSubfolderStructureForArchive, errFolder, maxAttempts, waitingTime, profile, ProcessingTimeout, triggerFile);
                     try
                     {
-                        List.Add(job);
+                        listJob.Add(job);
                     }
                     catch { } // if job already exists
                 }
@@ -769,7 +769,7 @@ namespace PDF2PDFACSFM
         }
 
         // Sort list of jobs depending of selected sortby condition. 
-        private void SortList(ref List<Job> List, int kindOfSort, bool ascending)
+        private void SortList(ref List<Job> listJob, int kindOfSort, bool ascending)
         {
             switch (kindOfSort)
             {
@@ -777,15 +777,15 @@ namespace PDF2PDFACSFM
                 // compare; any other value leaves the order as found. List.Sort is not stable.
                 case 0:
                     if (ascending)
-                        List.Sort(delegate(Job x, Job y) { return x.DateAndTime.CompareTo(y.DateAndTime); });
+                        listJob.Sort(delegate(Job x, Job y) { return x.DateAndTime.CompareTo(y.DateAndTime); });
                     else
-                        List.Sort(delegate(Job x, Job y) { return y.DateAndTime.CompareTo(x.DateAndTime); });
+                        listJob.Sort(delegate(Job x, Job y) { return y.DateAndTime.CompareTo(x.DateAndTime); });
                     break;
                 case 1:
                     if (ascending)
-                        List.Sort(delegate(Job x, Job y) { return String.Compare(x.CurrentFileName, y.CurrentFileName, StringComparison.Ordinal); });
+                        listJob.Sort(delegate(Job x, Job y) { return String.Compare(x.CurrentFileName, y.CurrentFileName, StringComparison.Ordinal); });
                     else
-                        List.Sort(delegate(Job x, Job y) { return String.Compare(y.CurrentFileName, x.CurrentFileName, StringComparison.Ordinal); });
+                        listJob.Sort(delegate(Job x, Job y) { return String.Compare(y.CurrentFileName, x.CurrentFileName, StringComparison.Ordinal); });
                     break;
             }
         }
@@ -821,7 +821,7 @@ namespace PDF2PDFACSFM
                 else
                 {
                     job.ProcessOneStep();
-                    // If job stoped or already finished
+                    // If job stopped or already finished
                     if (job.Status == Job.JobStatus.stopped || job.Status == Job.JobStatus.finished)
                     {
                         // Add job error to log

@@ -8,13 +8,13 @@ namespace PDF2PDFACSFM
     internal static class ProcessId
     {
         // The next id to hand out; CollectFiles saves it as LastJobID.
-        internal static int _Id = 1;
+        internal static int NextId = 1;
 
         // Setting starts the counter; each read hands out the next id.
         public static int Id
         {
-            get { return Interlocked.Increment(ref _Id) - 1; }
-            set { _Id = value; }
+            get { return Interlocked.Increment(ref NextId) - 1; }
+            set { NextId = value; }
         }
     }
 }
